@@ -21,6 +21,9 @@ namespace TeamViewerAssigner.Tests
 
         static readonly string Root = FindRoot();
         static readonly string StandIn = Path.Combine(Root, "stubs", "TeamViewer");
+        // bin/<Configuration>/net10.0/ of the tests names the program's configuration too
+        static readonly string Program = Path.Combine(Root, "src", "TeamViewerAssigner", "bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48", "TeamViewerAssigner.exe");
 
         readonly string dir = Directory.CreateTempSubdirectory("tva-").FullName;
         string ParametersFile => Path.Combine(dir, "params.bin");
@@ -99,10 +102,8 @@ namespace TeamViewerAssigner.Tests
 
         (int ExitCode, string Output) Run(params string[] args)
         {
-            // bin/<Configuration>/net10.0/ of the tests names the program's configuration too
-            string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
             var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(Root, "src", "TeamViewerAssigner", "bin", configuration, "net48", "TeamViewerAssigner.exe"));
+            start.ArgumentList.Add(Program);
             foreach (string arg in args)
                 start.ArgumentList.Add(arg);
             start.Environment["TMPDIR"] = dir;
