@@ -27,10 +27,7 @@ namespace TeamViewerAssigner
                 logger.Open(logPath);
                 shouldLog = true;
                 
-                if (shouldLog)
-                {
-                    logger.Log("TeamViewerAssigner started, log file: " + logPath);
-                }
+                logger.Log("TeamViewerAssigner started, log file: " + logPath);
             }
             catch
             {
