@@ -124,8 +124,7 @@ namespace TeamViewerAssigner
                     else
                     {
                         // PRODUCTION MODE: Log process start with redacted sensitive arguments
-                        string redactedArguments = RedactSensitiveArguments(arguments);
-                        logger.Log($"TeamViewer command (redacted): {teamViewerPath} {redactedArguments}");
+                        logger.Log($"TeamViewer command (redacted): {teamViewerPath} {RedactSensitiveArguments(arguments)}");
                     }
                 }
 
